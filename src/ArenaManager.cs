@@ -141,7 +141,7 @@ namespace RimColosseum
         /// <summary>
         /// Pawns from FreeColonistsAndPrisoners who are not fighting, fixed at BeginAssemble.
         /// </summary>
-        private readonly List<Pawn> spectators = new List<Pawn>();
+        private List<Pawn> spectators = new List<Pawn>();
         /// <summary>
         /// Counts toward the next 60-tick idle check and is reset to 0 each time the check runs.
         /// </summary>
@@ -410,7 +410,7 @@ namespace RimColosseum
                 if (pawn.Dead) continue;
                 // Fighters jump for 120 ticks at a low height, while the crowd below jumps for 480
                 // ticks at 0.95.
-                PawnJumpHandler.StartJump(pawn, durationTicks: 120, heightMultiplier: 0.15f);
+                PawnJumpHandler.StartJump(pawn, durationTicks: 120, intensity: 0.15f);
             }
 
             // Spectator jumps
@@ -1509,6 +1509,7 @@ namespace RimColosseum
             Scribe_Collections.Look(ref blueTeam, "blueTeam", LookMode.Reference);
             Scribe_Collections.Look(ref whiteTeam, "whiteTeam", LookMode.Reference);
             Scribe_Collections.Look(ref allParticipants, "allParticipants", LookMode.Reference);
+            Scribe_Collections.Look(ref spectators, "spectators", LookMode.Reference);
             // Slot things are persisted; FinalizeInit rebuilds the live
             // CompArenaSlot references from them.
             Scribe_Collections.Look(ref participantSlotThings, "participantSlotThings",
