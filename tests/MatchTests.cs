@@ -7,9 +7,6 @@ namespace RimColosseum.Tests
 {
     public class MatchTests
     {
-        private static T Build<T>(Map map, string defName, IntVec3 cell) where T : ThingComp =>
-            ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName)), cell, map)).GetComp<T>();
-
         private static Command_Action Gizmo(ThingComp comp, string labelKey) =>
             comp.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == labelKey.Translate());
 
@@ -18,16 +15,16 @@ namespace RimColosseum.Tests
         {
             Map map = TestHost.NewMap();
             var manager = ArenaManager.GetInstance(map);
-            var bell = Build<CompBell>(map, "Arena_Bell", new IntVec3(2, 0, 2));
-            var red = Build<CompArenaSlot>(map, "Arena_Slot_Red_Mobile", new IntVec3(10, 0, 10));
-            var blue = Build<CompArenaSlot>(map, "Arena_Slot_Blue_Mobile", new IntVec3(14, 0, 10));
+            var bell = TestHost.Build<CompBell>(map, "Arena_Bell", new IntVec3(2, 0, 2));
+            var red = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Red_Mobile", new IntVec3(10, 0, 10));
+            var blue = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Blue_Mobile", new IntVec3(14, 0, 10));
             Pawn ana = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Ana", new IntVec3(5, 0, 20));
             Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(20, 0, 20));
             TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(3, 0, 25));
 
             Assert.True(Gizmo(bell, "RC_RingBell").Disabled);
             Assert.Equal("RC_BellNoRuleFlag".Translate(), Gizmo(bell, "RC_RingBell").disabledReason);
-            Build<CompRuleFlag>(map, "Arena_RuleFlag_Downed", new IntVec3(3, 0, 2));
+            TestHost.Build<CompRuleFlag>(map, "Arena_RuleFlag_Downed", new IntVec3(3, 0, 2));
             Assert.True(red.TryAssign(ana));
             Assert.True(blue.TryAssign(bo));
             Assert.False(Gizmo(bell, "RC_RingBell").Disabled);

@@ -10,8 +10,8 @@ namespace RimColosseum.Tests
         public void TryAssign_RefusesAnOccupiedSlotThenAPawnOnAnotherSlot_WithTheirMessages()
         {
             Map map = TestHost.NewMap();
-            var red = ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Arena_Slot_Red_Mobile")), new IntVec3(5, 0, 5), map)).GetComp<CompArenaSlot>();
-            var blue = ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Arena_Slot_Blue_Mobile")), new IntVec3(9, 0, 5), map)).GetComp<CompArenaSlot>();
+            var red = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Red_Mobile", new IntVec3(5, 0, 5));
+            var blue = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Blue_Mobile", new IntVec3(9, 0, 5));
             Pawn ana = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Ana", new IntVec3(1, 0, 1));
             Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(2, 0, 1));
 

@@ -42,6 +42,9 @@ namespace RimColosseum.Tests
             return pawn;
         }
 
+        public static T Build<T>(Map map, string defName, IntVec3 cell) where T : ThingComp =>
+            ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName)), cell, map)).GetComp<T>();
+
         private static string FindModRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
