@@ -45,6 +45,20 @@ namespace RimColosseum.Tests
         public static T Build<T>(Map map, string defName, IntVec3 cell) where T : ThingComp =>
             ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName)), cell, map)).GetComp<T>();
 
+        public static Pawn Prisoner(Map map, string name, IntVec3 cell)
+        {
+            Pawn pawn = Spawn(map, "Human", new Faction("Outlanders"), name, cell);
+            pawn.guest.SetGuestStatus(Faction.OfPlayer, true);
+            return pawn;
+        }
+
+        /// <summary>Drags the mod's spectator designator over the rectangle from (x0, z0) to (x1, z1).</summary>
+        public static void DrawSpectatorZone(int x0, int z0, int x1, int z1) =>
+            new Designator_AreaAdd_Spectator().DesignateMultiCell(
+                from x in Enumerable.Range(x0, x1 - x0 + 1) from z in Enumerable.Range(z0, z1 - z0 + 1) select new IntVec3(x, 0, z));
+
+        public static void Down(Pawn pawn) => pawn.TakeDamage(new DamageInfo(DamageDefOf.Blunt, pawn.health.MaxHitPoints * 0.9f));
+
         private static string FindModRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
