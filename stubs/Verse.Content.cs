@@ -72,14 +72,14 @@ namespace Verse
         private static readonly List<Def> loadedDefs = new List<Def>();
         private static readonly Dictionary<string, Type> typeCache = new Dictionary<string, Type>();
 
-        public static void LoadDefsFolder(string folder)
+        public static IEnumerable<XmlDocument> ReadFolder(string folder)
         {
-            if (!Directory.Exists(folder)) return;
+            if (!Directory.Exists(folder)) yield break;
             foreach (string file in Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))
             {
                 var doc = new XmlDocument();
                 doc.Load(file);
-                LoadDefs(doc);
+                yield return doc;
             }
         }
 
@@ -314,6 +314,7 @@ namespace Verse
         public static List<Mod> LoadMod(string rootDir, Assembly modAssembly)
         {
             if (!RunningAssemblies.Contains(modAssembly)) RunningAssemblies.Add(modAssembly);
+            var docs = new List<XmlDocument>();
             if (!coreLoaded)
             {
                 coreLoaded = true;
@@ -322,11 +323,20 @@ namespace Verse
                 {
                     var doc = new XmlDocument();
                     using (Stream s = host.GetManifestResourceStream(res)) doc.Load(s);
-                    DirectXmlLoader.LoadDefs(doc);
+                    docs.Add(doc);
                 }
             }
             var content = new ModContentPack(rootDir);
-            DirectXmlLoader.LoadDefsFolder(Path.Combine(rootDir, "Defs"));
+            docs.AddRange(DirectXmlLoader.ReadFolder(Path.Combine(rootDir, "Defs")));
+            // The mod's Patches/ edit the def XML before it is read: PatchOperationAdd appends its
+            // value's children to each node that its xpath selects.
+            foreach (XmlDocument patches in DirectXmlLoader.ReadFolder(Path.Combine(rootDir, "Patches")))
+                foreach (XmlElement op in patches.DocumentElement.ChildNodes.OfType<XmlElement>())
+                    foreach (XmlDocument doc in docs)
+                        foreach (XmlNode node in doc.SelectNodes(op["xpath"].InnerText))
+                            foreach (XmlNode child in op["value"].ChildNodes)
+                                node.AppendChild(doc.ImportNode(child, true));
+            docs.ForEach(DirectXmlLoader.LoadDefs);
             LanguageDatabase.LoadKeyedFolder(Path.Combine(rootDir, "Languages", "English", "Keyed"));
             var mods = modAssembly.GetTypes().Where(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (Mod)Activator.CreateInstance(t, content)).ToList();

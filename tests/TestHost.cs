@@ -30,7 +30,7 @@ namespace RimColosseum.Tests
 
         public static Map NewMap(int size = 30)
         {
-            _ = Mod;
+            RimColosseumSettings.SetInstance(Mod.GetSettings<RimColosseumSettings>());
             Current.Game = new Game();
             return Current.Game.MakeMap(size, size);
         }
