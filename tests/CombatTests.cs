@@ -261,5 +261,22 @@ namespace RimColosseum.Tests
             Assert.Equal(new[] { true, true, true }, Offers(ana));
             Assert.True(PrisonBreakUtility.IsPrisonBreaking(pip));
         }
+        [Fact]
+        public void DamageToAFighter_MakesTheCrowdReact_AndTheVictorsJumpHigherOnScreen()
+        {
+            Map map = TestHost.NewMap();
+            Pawn ana = Fighter(map, "Arena_Slot_Red_Immobile", "Ana", 10);
+            Pawn bo = Fighter(map, "Arena_Slot_Blue_Immobile", "Bo", 14);
+            TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(5, 0, 25));
+            TestHost.DrawSpectatorZone(2, 24, 8, 27);
+            var manager = StartFight(map, "Arena_RuleFlag_Downed");
+
+            int before = Log.Lines.Count(l => l.StartsWith("[text] "));
+            bo.TakeDamage(new DamageInfo(DamageDefOf.Blunt, 99f, instigator: ana));
+            Assert.Equal(before + 1, Log.Lines.Count(l => l.StartsWith("[text] ")));
+            Current.Game.Tick(10);
+            Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
+            Assert.True(ana.DrawPos.z > ana.Position.ToVector3Shifted().z);
+        }
     }
 }
