@@ -1,0 +1,100 @@
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using RimWorld;
+using Verse;
+using Verse.AI;
+using Xunit;
+
+namespace RimColosseum.Tests
+{
+    public class SaveLoadTests
+    {
+        /// <summary>Constructs the mod as the host does, keeping one set of its patches applied.</summary>
+        private static RimColosseumSettings ConstructMod()
+        {
+            new Harmony("com.rimcolosseum.mod").UnpatchAll("com.rimcolosseum.mod");
+            new RimColosseumMod(TestHost.Mod.Content);
+            return Traverse.Create<RimColosseumSettings>().Field<RimColosseumSettings>("_instance").Value;
+        }
+
+        [Fact]
+        public void SettingsWritten_AreReadBackByTheNextConstruction()
+        {
+            string file = LoadedModManager.SettingsFile(TestHost.Mod.Content.FolderName, nameof(RimColosseumSettings));
+            Directory.CreateDirectory(TestHost.SettingsFolder);
+            File.Delete(file);
+            try
+            {
+                RimColosseumSettings first = ConstructMod();
+                Assert.Equal(0.75f, RimColosseumSettings.CivilizedPainThreshold);
+                first.civilizedPainThreshold = 0.3f;
+                first.gamblingEnabled = false;
+                first.slotVisibility = ArenaSlotVisibility.AlwaysHidden;
+                first.Write();
+
+                RimColosseumSettings second = ConstructMod();
+                Assert.NotSame(first, second);
+                Assert.Equal(0.3f, RimColosseumSettings.CivilizedPainThreshold);
+                Assert.False(RimColosseumSettings.GamblingEnabled);
+                Assert.Equal(ArenaSlotVisibility.AlwaysHidden, RimColosseumSettings.SlotVisibility);
+                Assert.Equal(120, RimColosseumSettings.AssembleTimeoutSeconds);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void AGameSavedMidFight_LoadsOntoTheMap_AndTheMatchFinishes()
+        {
+            Map map = TestHost.NewMap();
+            RimColosseumSettings.SetInstance(new RimColosseumSettings { spectatorGambleChance = 1f });
+            var manager = ArenaManager.GetInstance(map);
+            var bell = TestHost.Build<CompBell>(map, "Arena_Bell", new IntVec3(2, 0, 2));
+            TestHost.Build<CompRuleFlag>(map, "Arena_RuleFlag_Downed", new IntVec3(3, 0, 2));
+            var red = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Red_Mobile", new IntVec3(10, 0, 10));
+            var blue = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Blue_Immobile", new IntVec3(14, 0, 10));
+            Pawn ana = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Ana", new IntVec3(10, 0, 12));
+            Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(14, 0, 12));
+            Pawn cy = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(3, 0, 25));
+            TestHost.DrawSpectatorZone(2, 20, 6, 22);
+            ana.GetComp<GladiatorComponent>().RecordFightResult(true, ArenaRule.Fatal, false, new System.Collections.Generic.List<Pawn>(), manager);
+            Assert.True(red.TryAssign(ana));
+            Assert.True(blue.TryAssign(bo));
+            bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).action();
+            for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Fight; i++) Current.Game.Tick();
+            Current.Game.Tick(5);
+            Assert.True(ana.InMentalState && !ana.Downed && !bo.Downed);
+            var wager = cy.GetComp<DeltaWagerComponent>();
+            Assert.True(wager.HasWagered);
+            ArenaTeam wageredTeam = wager.WageredTeam;
+            string spectateDriver = cy.jobs.curDriver.GetType().Name;
+
+            string path = Path.Combine(TestHost.SettingsFolder, "midfight.xml");
+            GameDataSaveLoader.SaveGame(path);
+            GameDataSaveLoader.LoadGame(path);
+
+            Assert.NotSame(manager, ArenaManager.GetInstance(map));
+            manager = ArenaManager.GetInstance(map);
+            red = red.parent.GetComp<CompArenaSlot>();
+            Assert.Equal(ArenaPhase.Fight, manager.CurrentPhase);
+            Assert.Equal(ArenaRule.Downed, manager.ActiveRule);
+            Assert.Equal(ArenaTeam.Red, manager.GetParticipantTeam(ana));
+            Assert.Equal(ArenaTeam.Blue, manager.GetParticipantTeam(bo));
+            Assert.Same(red, manager.FindSlotForPawn(ana));
+            Assert.Same(ana, red.AssignedPawn);
+            Assert.Equal(ArenaSlotMode.Immobile, manager.GetParticipantSlotMode(bo));
+            Assert.Equal(1, ana.GetComp<GladiatorComponent>().Record.winsFatal);
+            Assert.NotSame(wager, cy.GetComp<DeltaWagerComponent>());
+            Assert.True(cy.GetComp<DeltaWagerComponent>().HasWagered);
+            Assert.Equal(wageredTeam, cy.GetComp<DeltaWagerComponent>().WageredTeam);
+            Assert.Equal(spectateDriver, cy.jobs.curDriver.GetType().Name);
+            Assert.IsType<MentalStateHandler_ArenaCombat>(ana.MentalState);
+            Assert.True(Traverse.Create(bell.parent.GetComp<CompBell>()).Field<bool>("onCooldown").Value);
+
+            for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Idle; i++) Current.Game.Tick();
+            Assert.Equal(ArenaPhase.Idle, manager.CurrentPhase);
+            Assert.True(ana.Downed || bo.Downed);
+            Assert.Equal(2, ana.GetComp<GladiatorComponent>().Record.matchesTotal);
+        }
+    }
+}
