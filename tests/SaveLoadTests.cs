@@ -10,14 +10,6 @@ namespace RimColosseum.Tests
 {
     public class SaveLoadTests
     {
-        /// <summary>Constructs the mod as the host does, keeping one set of its patches applied.</summary>
-        private static RimColosseumSettings ConstructMod()
-        {
-            new Harmony("com.rimcolosseum.mod").UnpatchAll("com.rimcolosseum.mod");
-            new RimColosseumMod(TestHost.Mod.Content);
-            return Traverse.Create<RimColosseumSettings>().Field<RimColosseumSettings>("_instance").Value;
-        }
-
         [Fact]
         public void SettingsWritten_AreReadBackByTheNextConstruction()
         {
@@ -26,14 +18,14 @@ namespace RimColosseum.Tests
             File.Delete(file);
             try
             {
-                RimColosseumSettings first = ConstructMod();
+                RimColosseumSettings first = TestHost.ConstructMod().GetSettings<RimColosseumSettings>();
                 Assert.Equal(0.75f, RimColosseumSettings.CivilizedPainThreshold);
                 first.civilizedPainThreshold = 0.3f;
                 first.gamblingEnabled = false;
                 first.slotVisibility = ArenaSlotVisibility.AlwaysHidden;
                 first.Write();
 
-                RimColosseumSettings second = ConstructMod();
+                RimColosseumSettings second = TestHost.ConstructMod().GetSettings<RimColosseumSettings>();
                 Assert.NotSame(first, second);
                 Assert.Equal(0.3f, RimColosseumSettings.CivilizedPainThreshold);
                 Assert.False(RimColosseumSettings.GamblingEnabled);

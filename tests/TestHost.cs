@@ -28,6 +28,13 @@ namespace RimColosseum.Tests
             }
         }
 
+        /// <summary>Constructs the mod again as the host does, keeping one set of its patches applied.</summary>
+        public static RimColosseumMod ConstructMod()
+        {
+            new HarmonyLib.Harmony("com.rimcolosseum.mod").UnpatchAll("com.rimcolosseum.mod");
+            return new RimColosseumMod(Mod.Content);
+        }
+
         public static Map NewMap(int size = 30)
         {
             RimColosseumSettings.SetInstance(Mod.GetSettings<RimColosseumSettings>());
