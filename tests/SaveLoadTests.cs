@@ -13,10 +13,7 @@ namespace RimColosseum.Tests
         [Fact]
         public void SettingsWritten_AreReadBackByTheNextConstruction()
         {
-            string file = LoadedModManager.SettingsFile(TestHost.Mod.Content.FolderName, nameof(RimColosseumSettings));
-            Directory.CreateDirectory(TestHost.SettingsFolder);
-            File.Delete(file);
-            try
+            TestHost.WithoutSettingsFile(() =>
             {
                 RimColosseumSettings first = TestHost.ConstructMod().GetSettings<RimColosseumSettings>();
                 Assert.Equal(0.75f, RimColosseumSettings.CivilizedPainThreshold);
@@ -31,8 +28,7 @@ namespace RimColosseum.Tests
                 Assert.False(RimColosseumSettings.GamblingEnabled);
                 Assert.Equal(ArenaSlotVisibility.AlwaysHidden, RimColosseumSettings.SlotVisibility);
                 Assert.Equal(120, RimColosseumSettings.AssembleTimeoutSeconds);
-            }
-            finally { File.Delete(file); }
+            });
         }
 
         [Fact]

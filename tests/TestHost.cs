@@ -35,6 +35,16 @@ namespace RimColosseum.Tests
             return new RimColosseumMod(Mod.Content);
         }
 
+        /// <summary>Runs body with no settings file for the mod, then removes the one that it wrote.</summary>
+        public static void WithoutSettingsFile(Action body)
+        {
+            string file = LoadedModManager.SettingsFile(Mod.Content.FolderName, nameof(RimColosseumSettings));
+            Directory.CreateDirectory(SettingsFolder);
+            File.Delete(file);
+            try { body(); }
+            finally { File.Delete(file); }
+        }
+
         public static Map NewMap(int size = 30)
         {
             RimColosseumSettings.SetInstance(Mod.GetSettings<RimColosseumSettings>());

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using RimWorld;
 using Verse;
@@ -17,10 +16,7 @@ namespace RimColosseum.Tests
         [Fact]
         public void SettingsPage_ClicksAndSlidersLandInTheSettings_HiddenSlidersKeepTheirValues_AndAreSaved()
         {
-            string file = LoadedModManager.SettingsFile(TestHost.Mod.Content.FolderName, nameof(RimColosseumSettings));
-            Directory.CreateDirectory(TestHost.SettingsFolder);
-            File.Delete(file);
-            try
+            TestHost.WithoutSettingsFile(() =>
             {
                 RimColosseumMod mod = TestHost.ConstructMod();
                 void Frame()
@@ -63,8 +59,7 @@ namespace RimColosseum.Tests
                 TestHost.ConstructMod();
                 Assert.Equal(0.5f, RimColosseumSettings.SpectatorGambleChance);
                 Assert.Equal(ArenaSlotVisibility.AlwaysHidden, RimColosseumSettings.SlotVisibility);
-            }
-            finally { File.Delete(file); }
+            });
         }
 
         [Fact]
