@@ -129,10 +129,7 @@ namespace RimWorld
         public List<SkillRecord> skills = new List<SkillRecord>();
     }
 
-    public class RoyalTitle
-    {
-        public string label;
-    }
+    public class RoyalTitle { }
 
     public class Pawn_RoyaltyTracker
     {
@@ -152,7 +149,6 @@ namespace RimWorld
         public static readonly Faction OfPlayer = new Faction("Colony");
         public readonly string name;
         public Faction(string name) { this.name = name; }
-        public bool IsPlayer => this == OfPlayer;
     }
 
     public class Pawn_GuestTracker
@@ -175,7 +171,6 @@ namespace RimWorld
     public class Thought_Memory
     {
         public ThoughtDef def;
-        public int startTick;
     }
 
     public class MemoryThoughtHandler
@@ -183,7 +178,7 @@ namespace RimWorld
         public readonly List<Thought_Memory> Memories = new List<Thought_Memory>();
 
         public void TryGainMemory(ThoughtDef def) =>
-            Memories.Add(new Thought_Memory { def = def, startTick = Find.TickManager.TicksGame });
+            Memories.Add(new Thought_Memory { def = def });
     }
 
     public class ThoughtHandler

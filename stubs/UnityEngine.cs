@@ -65,7 +65,6 @@ namespace UnityEngine
         {
             this.x = x; this.y = y; this.width = width; this.height = height;
         }
-        public float yMax => y + height;
     }
 
     public static class Mathf

@@ -122,7 +122,6 @@ namespace Verse.AI
         private int ticksLeftThisToil;
         private bool ended;
 
-        public bool Ended => ended;
         protected Toil CurToil => curToilIndex >= 0 && curToilIndex < toils.Count ? toils[curToilIndex] : null;
 
         public abstract bool TryMakePreToilReservations(bool errorOnFailed);
@@ -458,7 +457,6 @@ namespace Verse.AI
         public Pawn_PathFollower(Pawn pawn) { this.pawn = pawn; }
 
         public bool Moving => moving;
-        public LocalTargetInfo Destination => destination;
 
         public void StartPath(LocalTargetInfo dest, PathEndMode peMode)
         {

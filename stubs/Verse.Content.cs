@@ -1,6 +1,6 @@
 /*
  * Stands in for the host game's API (content): defs and their database, the XML def loader for a
- * mod folder, keyed translations, [DefOf] binding, [StaticConstructorOnStartup], mods and their
+ * mod folder, keyed translations, [StaticConstructorOnStartup], mods and their
  * settings, the log and random numbers.
  */
 using System;
@@ -33,7 +33,6 @@ namespace Verse
         private static readonly Dictionary<string, T> defsByName = new Dictionary<string, T>();
 
         public static IEnumerable<T> AllDefs => defsList;
-        public static List<T> AllDefsListForReading => defsList;
 
         public static void Add(T def)
         {
@@ -299,7 +298,6 @@ namespace Verse
         /// <summary>The environment variable that points at the folder the mods' settings files live in.</summary>
         public const string SettingsFolderVariable = "HOST_CONFIG_DIR";
         public static readonly List<Assembly> RunningAssemblies = new List<Assembly> { typeof(Def).Assembly };
-        public static readonly List<Mod> RunningMods = new List<Mod>();
         private static bool coreLoaded;
 
         public static string SettingsFolder =>
@@ -340,7 +338,6 @@ namespace Verse
             LanguageDatabase.LoadKeyedFolder(Path.Combine(rootDir, "Languages", "English", "Keyed"));
             var mods = modAssembly.GetTypes().Where(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (Mod)Activator.CreateInstance(t, content)).ToList();
-            RunningMods.AddRange(mods);
             DirectXmlLoader.ResolveAll();
             DefOfHelper.RebindAllDefOfs();
             StaticConstructorOnStartupUtility.CallAll();
@@ -372,7 +369,6 @@ namespace Verse
         /// <summary>An int from min up to, but not including, max.</summary>
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
         public static float Range(float min, float max) => min + (max - min) * Value;
-        public static bool Chance(float p) => Value < p;
     }
 
     public static class GenCollection

@@ -178,18 +178,6 @@ namespace Verse
         public virtual float Severity { get => severityInt; set => severityInt = value; }
         public virtual float PainOffset => 0f;
 
-        /// <summary>The last stage whose minimum the severity reaches, or -1 below the first.</summary>
-        public int CurStageIndex
-        {
-            get
-            {
-                if (def.stages == null) return -1;
-                for (int i = def.stages.Count - 1; i >= 0; i--)
-                    if (Severity >= def.stages[i].minSeverity) return i;
-                return -1;
-            }
-        }
-
         public virtual void ExposeData()
         {
             Scribe_Defs.Look(ref def, "def");

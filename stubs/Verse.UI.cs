@@ -155,7 +155,6 @@ namespace Verse
     {
         private readonly List<Window> windows = new List<Window>();
 
-        public IList<Window> Windows => windows;
         public Window Top => windows.LastOrDefault();
 
         public void Add(Window window) => windows.Add(window);
@@ -262,12 +261,11 @@ namespace Verse
     public struct AcceptanceReport
     {
         public readonly bool Accepted;
-        public readonly string Reason;
 
-        private AcceptanceReport(bool accepted, string reason) { Accepted = accepted; Reason = reason; }
+        private AcceptanceReport(bool accepted) { Accepted = accepted; }
 
-        public static implicit operator AcceptanceReport(bool accepted) => new AcceptanceReport(accepted, null);
-        public static implicit operator AcceptanceReport(string reason) => new AcceptanceReport(false, reason);
+        public static implicit operator AcceptanceReport(bool accepted) => new AcceptanceReport(accepted);
+        public static implicit operator AcceptanceReport(string reason) => new AcceptanceReport(false);
     }
 
     public abstract class Designator : Command

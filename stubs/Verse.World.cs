@@ -75,7 +75,6 @@ namespace Verse
     {
         private readonly int rot;
         private Rot4(int rot) { this.rot = rot; }
-        public int AsInt => rot;
         public static Rot4 North => new Rot4(0);
         public static Rot4 East => new Rot4(1);
         public static Rot4 South => new Rot4(2);
