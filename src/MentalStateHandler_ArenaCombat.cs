@@ -96,29 +96,24 @@ namespace RimColosseum
         {
             if (currentTarget == null || !currentTarget.Downed) return;
 
-            // A pawn holding a weapon whose primary verb is missing or unavailable goes straight
-            // to direct damage; melee verbs are tried only when nothing is equipped.
+            // A pawn holding a weapon whose primary verb is missing, unavailable or can't start its
+            // cast goes on to direct damage; melee verbs are tried only when nothing is equipped.
             if (pawn.equipment?.Primary != null)
             {
                 // Fire the equipped weapon's primary verb at the downed target
                 Verb weaponVerb = pawn.equipment.Primary.GetComp<CompEquippable>()?.PrimaryVerb;
-                if (weaponVerb != null && weaponVerb.Available())
-                {
-                    weaponVerb.TryStartCastOn(currentTarget, false, true);
+                if (weaponVerb != null && weaponVerb.Available()
+                    && weaponVerb.TryStartCastOn(currentTarget, false, true))
                     return;
-                }
             }
             else
             {
                 Verb meleeVerb = pawn.meleeVerbs?.TryGetMeleeVerb(currentTarget);
-                if (meleeVerb != null)
-                {
-                    meleeVerb.TryStartCastOn(currentTarget, false, false);
+                if (meleeVerb != null && meleeVerb.TryStartCastOn(currentTarget, false, false))
                     return;
-                }
             }
 
-            // No usable verb — apply damage directly as last resort
+            // No verb started its cast (none usable, or the target out of reach) — apply damage directly as last resort
             var dinfo = new DamageInfo(
                 DamageDefOf.Blunt,
                 Rand.Range(5f, 15f),

@@ -104,6 +104,27 @@ namespace RimColosseum.Tests
         }
 
         [Fact]
+        public void Fatal_TheLastStanding_KillsDownedFoesOutOfReach_AndWins()
+        {
+            Map map = TestHost.NewMap();
+            Fighter(map, "Arena_Slot_Red_Pinned", "Ana", 10);
+            Pawn bo = Fighter(map, "Arena_Slot_Blue_Immobile", "Bo", 14);
+            Pawn wes = Fighter(map, "Arena_Slot_White_Immobile", "Wes", 18);
+            TestHost.Build<CompRuleFlag>(map, "Arena_RuleFlag_Fatal", new IntVec3(2, 0, 2));
+            var bell = TestHost.Build<CompBell>(map, "Arena_Bell", new IntVec3(4, 0, 2));
+            var manager = ArenaManager.GetInstance(map);
+            bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).action();
+            TickUntil(manager, ArenaPhase.Fight);
+            TestHost.Down(bo);
+            TestHost.Down(wes);
+            int seen = Messages.Lines.Count;
+            TickUntil(manager, ArenaPhase.Idle);
+
+            Assert.True(bo.Dead && wes.Dead);
+            Assert.Contains("RC_MatchWinner".Translate("Red"), Messages.Lines.Skip(seen));
+        }
+
+        [Fact]
         public void Targets_AreTheNearestStandingFoe_WhiteFightsWhite_AndTheDownedOnlyUnderFatal()
         {
             Map map = TestHost.NewMap();
