@@ -307,6 +307,7 @@ namespace RimColosseum
             // iterate the spectators.
             BuildParticipantLists();
             BuildSpectatorList();
+            foreach (Pawn spectator in spectators) spectator.TryGetComp<DeltaWagerComponent>()?.ResetWager();
 
             SetPhase(ArenaPhase.Assemble);
             DispatchAssembleJobs();
@@ -1292,9 +1293,9 @@ namespace RimColosseum
                 DeltaWagerComponent wager = spectator.TryGetComp<DeltaWagerComponent>();
                 if (wager == null) continue;
 
-                // Spectators who missed the opening roll wager now on the teams still standing.
-                // Then every wager is resolved against matchWinner, which may be null.
-                if (!wager.HasWagered && !wager.IsResolved)
+                // While betting is on, spectators who missed the opening roll wager now on the
+                // teams still standing. Then every wager is resolved against matchWinner, which may be null.
+                if (RimColosseumSettings.GamblingEnabled && !wager.HasWagered && !wager.IsResolved)
                     wager.RollWager(activeTeams);
 
                 wager.ResolveWager(matchWinner);

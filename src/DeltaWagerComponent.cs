@@ -2,7 +2,8 @@
  * A per-pawn spectator comp that may bet on a team when a fight begins and later turns the outcome
  * into a mood memory. RollWager decides whether to bet and how much, then ResolveWager or
  * ResolveRitual applies exactly one thought. A saved resolved flag makes any later resolve or roll
- * call do nothing. Whether a bet was placed, its team and its size are saved with the pawn.
+ * call in the same match do nothing; ResetWager starts each match afresh. Whether a bet was placed,
+ * its team and its size are saved with the pawn.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -25,6 +26,14 @@ namespace RimColosseum
         /// Casts the parent, so the comp must sit on a Pawn.
         /// </summary>
         private Pawn Pawn => (Pawn)parent;
+
+        // Called when a match assembles its spectators: no bet, not resolved
+        public void ResetWager()
+        {
+            hasWagered = false;
+            wagerTier = 0;
+            resolved = false;
+        }
 
         // Called when arena fight begins
         // Spectator decides whether to wager

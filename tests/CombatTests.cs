@@ -187,6 +187,21 @@ namespace RimColosseum.Tests
             Assert.Contains(kinds, k => !k.EndsWith("Big"));
             Assert.Contains(kinds, k => k.StartsWith("RC_Won"));
             Assert.Contains(kinds, k => k.StartsWith("RC_Lost"));
+
+            // Two more matches with the same crowd, betting on then off: each spectator gains
+            // exactly one memory a match, and with betting off nobody bets.
+            foreach (bool betting in new[] { true, false })
+            {
+                RimColosseumSettings.SetInstance(new RimColosseumSettings { spectatorGambleChance = 1f, gamblingEnabled = betting });
+                Current.Game.Tick(60);
+                Pawn foe = Fighter(map, "Arena_Slot_Blue_Immobile", "Foe" + betting, betting ? 16 : 18);
+                manager.BeginAssemble();
+                TickUntil(manager, ArenaPhase.Fight);
+                TestHost.Down(foe);
+                TickUntil(manager, ArenaPhase.Idle);
+                Assert.All(crowd, fan => Assert.Equal(betting ? 2 : 3, Memories(fan).Count));
+                Assert.All(crowd, fan => Assert.Equal(betting, fan.TryGetComp<DeltaWagerComponent>().HasWagered));
+            }
         }
 
         [Fact]
