@@ -5,7 +5,8 @@
  * team lists and allParticipants, picks spectators and rolls wagers. During Fight, defeated pawns
  * leave the team lists, and CheckVictory ends the fight once one team remains. Resolution pays
  * wagers and updates careers from participantSlots and defeatedBy, then ResetState returns to
- * Idle. Team lists and slot things are saved, and FinalizeInit rebuilds the slot comps from them.
+ * Idle. Team lists, slot things, defeats, last attackers and the participant registry are saved,
+ * and FinalizeInit rebuilds the slot comps from the slot things.
  */
 using System;
 using System.Collections.Generic;
@@ -1498,7 +1499,8 @@ namespace RimColosseum
         public override void ExposeData()
         {
             base.ExposeData();
-            // Saves the phase, rule, ritual mode, timers, winner, team lists and slot things.
+            // Saves the phase, rule, ritual mode, timers, winner, team lists, slot things, who beat
+            // whom, the last attackers and the pawns placed in this match.
             Scribe_Values.Look(ref currentPhase, "currentPhase", ArenaPhase.Idle);
             Scribe_Values.Look(ref activeRule, "activeRule", ArenaRule.Civilized);
             Scribe_Values.Look(ref ritualModeActive, "ritualModeActive", false);
@@ -1515,6 +1517,20 @@ namespace RimColosseum
             // CompArenaSlot references from them.
             Scribe_Collections.Look(ref participantSlotThings, "participantSlotThings",
                 LookMode.Reference, LookMode.Reference);
+            Scribe_Collections.Look(ref lastAttackerMap, "lastAttackerMap", LookMode.Reference, LookMode.Reference);
+            Scribe_Collections.Look(ref eventParticipantRegistry, "eventParticipantRegistry", LookMode.Reference);
+            // defeatedBy is saved as two working lists, one attacker and one foe per credit.
+            List<Pawn> attackers = defeatedBy.SelectMany(kv => kv.Value.Select(_ => kv.Key)).ToList();
+            List<Pawn> foes = defeatedBy.Values.SelectMany(v => v).ToList();
+            Scribe_Collections.Look(ref attackers, "defeatedByAttackers", LookMode.Reference);
+            Scribe_Collections.Look(ref foes, "defeatedByFoes", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && attackers != null)
+                for (int i = 0; i < attackers.Count; i++)
+                    if (attackers[i] != null)
+                    {
+                        if (!defeatedBy.ContainsKey(attackers[i])) defeatedBy[attackers[i]] = new List<Pawn>();
+                        defeatedBy[attackers[i]].Add(foes[i]);
+                    }
         }
 
         public override void FinalizeInit()

@@ -194,6 +194,13 @@ namespace Verse
                 list = items.Select(li => ReadItem<T>(li, lookMode)).ToList();
         }
 
+        public static void Look<T>(ref HashSet<T> set, string label, LookMode lookMode = LookMode.Undefined)
+        {
+            List<T> list = set?.ToList();
+            Look(ref list, label, lookMode);
+            if (list != null) set = new HashSet<T>(list);
+        }
+
         /// <summary>Saved as a list of keys and a list of values; an entry whose key is lost is dropped.</summary>
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode)
         {

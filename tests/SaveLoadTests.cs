@@ -44,6 +44,10 @@ namespace RimColosseum.Tests
             Pawn ana = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Ana", new IntVec3(10, 0, 12));
             Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(14, 0, 12));
             Pawn cy = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(3, 0, 25));
+            Pawn pip = TestHost.Prisoner(map, "Pip", new IntVec3(18, 0, 10));
+            pip.skills.skills.Add(new SkillRecord { levelInt = 12 });
+            PrisonBreakUtility.StartPrisonBreak(pip);
+            Assert.True(TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Blue_Immobile", new IntVec3(18, 0, 10)).TryAssign(pip));
             TestHost.DrawSpectatorZone(2, 20, 6, 22);
             ana.GetComp<GladiatorComponent>().RecordFightResult(true, ArenaRule.Fatal, false, new System.Collections.Generic.List<Pawn>(), manager);
             Assert.True(red.TryAssign(ana));
@@ -51,13 +55,16 @@ namespace RimColosseum.Tests
             bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).action();
             for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Fight; i++) Current.Game.Tick();
             Current.Game.Tick(5);
+            pip.TakeDamage(new DamageInfo(DamageDefOf.Blunt, pip.health.MaxHitPoints * 0.9f, instigator: ana));
+            Current.Game.Tick(117);
+            Assert.False(manager.IsActiveParticipant(pip));
             Assert.True(ana.InMentalState && !ana.Downed && !bo.Downed);
             var wager = cy.GetComp<DeltaWagerComponent>();
             Assert.True(wager.HasWagered);
             ArenaTeam wageredTeam = wager.WageredTeam;
             string spectateDriver = cy.jobs.curDriver.GetType().Name;
 
-            string path = Path.Combine(TestHost.SettingsFolder, "midfight.xml");
+            string path = Path.Combine(Directory.CreateDirectory(TestHost.SettingsFolder).FullName, "midfight.xml");
             GameDataSaveLoader.SaveGame(path);
             GameDataSaveLoader.LoadGame(path);
 
@@ -77,12 +84,14 @@ namespace RimColosseum.Tests
             Assert.Equal(wageredTeam, cy.GetComp<DeltaWagerComponent>().WageredTeam);
             Assert.Equal(spectateDriver, cy.jobs.curDriver.GetType().Name);
             Assert.IsType<MentalStateHandler_ArenaCombat>(ana.MentalState);
+            Assert.False(PrisonBreakUtility.IsPrisonBreaking(pip));
             Assert.True(Traverse.Create(bell.parent.GetComp<CompBell>()).Field<bool>("onCooldown").Value);
 
             for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Idle; i++) Current.Game.Tick();
             Assert.Equal(ArenaPhase.Idle, manager.CurrentPhase);
             Assert.True(ana.Downed || bo.Downed);
             Assert.Equal(2, ana.GetComp<GladiatorComponent>().Record.matchesTotal);
+            Assert.Contains("Pip", ana.GetComp<GladiatorComponent>().Record.notableOpponentsDefeated);
         }
     }
 }
