@@ -795,6 +795,8 @@ namespace RimColosseum
                 // After 6000 ticks (100 seconds), the deadlock check runs every tick until the
                 // fight ends.
                 CheckForDeadlock();
+                // Once the deadlock check has ended the fight, the rest of this tick is skipped.
+                if (currentPhase != ArenaPhase.Fight) return;
             }
 
             // Keep prisoner participants at their slots (every 2s)
@@ -872,9 +874,9 @@ namespace RimColosseum
             {
                 Log.Warning("[RimColosseum] Deadlock detected — no valid targets remain. Resolving fight.");
                 ArenaTeam? victor = CheckVictory();
-                // With no target left the fight ends anyway. If CheckVictory finds no single
-                // winning team, White is recorded as the winner.
-                RecordWinner(victor ?? ArenaTeam.White);
+                // With no target left the fight ends anyway. A winner is recorded only when
+                // CheckVictory finds one; otherwise the match ends without a winner.
+                if (victor != null) RecordWinner(victor.Value);
                 BeginExcitement();
             }
         }
@@ -974,9 +976,10 @@ namespace RimColosseum
             blueTeam.Remove(loser);
             whiteTeam.Remove(loser);
             allParticipants.Remove(loser);
-            // The arena combat state is reset on elimination, and the pawn is not released again
-            // at resolution.
+            // The arena combat state and job are reset on elimination, and the pawn is not released
+            // again at resolution.
             ClearCombatState(loser);
+            loser.jobs?.EndCurrentJob(JobCondition.InterruptForced);
         }
 
         /// <summary>
@@ -1346,7 +1349,9 @@ namespace RimColosseum
                 }
 
                 ArenaTeam team  = participantSlots[pawn].Team;
-                bool isWinner   = matchWinner.HasValue && matchWinner.Value == team;
+                // White fighters oppose each other, so only the White fighter still standing wins.
+                bool isWinner   = matchWinner.HasValue && matchWinner.Value == team
+                                  && (team != ArenaTeam.White || whiteTeam.Contains(pawn));
                 int  startSize  = GetStartingTeamSize(team, redStart, blueStart, whiteStart);
                 int  maxOpponent = GetMaxOpponentTeamSize(team, redStart, blueStart, whiteStart);
                 // A fighter is outnumbered when its own team started smaller than the largest

@@ -3,8 +3,8 @@
  * not be reserved, then keeps it facing the fighters' centre until the arena returns to Idle or
  * reaches Resolution. Which branch is used is settled once, when the toils are built, by whether
  * targetB still holds a building after reservation. TriggerReaction lets other code make the
- * spectator throw a short text, gated by a random roll and a cooldown that the watch toil counts
- * down; both are saved with the job.
+ * spectator throw a short text, gated by a random roll and a cooldown that the sit and watch toils
+ * count down; both are saved with the job.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -20,8 +20,8 @@ namespace RimColosseum
         private Building        TargetSeat => job.targetB.Thing as Building;
 
         /// <summary>
-        /// Ticks left before another reaction may fire; it is counted down only in the watch toil's
-        /// tick.
+        /// Ticks left before another reaction may fire; it is counted down in the sit and watch
+        /// toils' ticks.
         /// </summary>
         private int  reactionCooldownTicks = 0;
         private bool isReacting            = false;
@@ -79,6 +79,7 @@ namespace RimColosseum
                     // A null manager makes the pawn face its own cell.
                     IntVec3 lookTarget = m?.ParticipantCenter ?? pawn.Position;
                     pawn.rotationTracker.FaceTarget(lookTarget);
+                    if (reactionCooldownTicks > 0 && --reactionCooldownTicks == 0) isReacting = false;
                 };
                 sitToil.handlingFacing = true;
                 sitToil.socialMode = RandomSocialMode.SuperActive;
@@ -117,6 +118,7 @@ namespace RimColosseum
                     var m = ArenaManager.GetInstance(pawn.Map);
                     IntVec3 lookTarget = m?.ParticipantCenter ?? pawn.Position;
                     pawn.rotationTracker.FaceTarget(lookTarget);
+                    if (reactionCooldownTicks > 0 && --reactionCooldownTicks == 0) isReacting = false;
                 };
                 sitToil.handlingFacing = true;
                 sitToil.socialMode = RandomSocialMode.SuperActive;

@@ -57,6 +57,8 @@ namespace RimColosseum.Tests
                 Current.Game.Tick();
                 Assert.False(manager.IsActiveParticipant(bo), ruleFlag);
                 Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
+                TickUntil(manager, ArenaPhase.Idle);
+                Assert.Null(bo.jobs.curJob);
             }
 
             Check("Arena_RuleFlag_Civilized", bo => Hurt(bo, 0.1f), bo => Hurt(bo, 0.1f));
@@ -70,17 +72,21 @@ namespace RimColosseum.Tests
             Map map = TestHost.NewMap();
             Pawn ana = Fighter(map, "Arena_Slot_Red_Immobile", "Ana", 10);
             Pawn wes = Fighter(map, "Arena_Slot_White_Immobile", "Wes", 14);
-            Fighter(map, "Arena_Slot_White_Immobile", "Wu", 18);
+            Pawn wu = Fighter(map, "Arena_Slot_White_Immobile", "Wu", 18);
             var manager = StartFight(map, "Arena_RuleFlag_Downed");
+            int seen = Messages.Lines.Count;
 
             TestHost.Down(ana);
-            Current.Game.Tick();
+            Current.Game.Tick(6000);
             Assert.Equal(ArenaPhase.Fight, manager.CurrentPhase);
             TestHost.Down(wes);
             Current.Game.Tick();
             Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
             TickUntil(manager, ArenaPhase.Idle);
-            Assert.Contains("RC_MatchWinner".Translate("White"), Messages.Lines);
+            Assert.Contains("RC_MatchWinner".Translate("White"), Messages.Lines.Skip(seen));
+            Assert.Single(Messages.Lines.Skip(seen), l => l == "RC_Phase_Excitement".Translate());
+            Assert.Equal((0, 1), (wes.TryGetComp<GladiatorComponent>().Record.winsTotal, wes.TryGetComp<GladiatorComponent>().Record.lossesTotal));
+            Assert.Equal(1, wu.TryGetComp<GladiatorComponent>().Record.winsTotal);
         }
 
         [Fact]
@@ -91,6 +97,7 @@ namespace RimColosseum.Tests
             Pawn ana = Fighter(map, "Arena_Slot_Red_Immobile", "Ana", 10);
             Pawn bo = Fighter(map, "Arena_Slot_Blue_Immobile", "Bo", 14);
             var manager = StartFight(map, "Arena_RuleFlag_Civilized");
+            int seen = Messages.Lines.Count, logged = Log.Lines.Count;
 
             TestHost.Down(ana);
             Assert.Null(ArenaTargetValidator.FindBestTarget(bo, manager));
@@ -98,9 +105,9 @@ namespace RimColosseum.Tests
             Assert.Equal(ArenaPhase.Fight, manager.CurrentPhase);
             Current.Game.Tick();
             Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
-            Assert.Contains(Log.Lines, l => l.StartsWith("Warning: [RimColosseum] Deadlock detected"));
+            Assert.Contains(Log.Lines.Skip(logged), l => l.StartsWith("Warning: [RimColosseum] Deadlock detected"));
             TickUntil(manager, ArenaPhase.Idle);
-            Assert.Contains("RC_MatchWinner".Translate("White"), Messages.Lines);
+            Assert.Contains("RC_MatchNoWinner".Translate(), Messages.Lines.Skip(seen));
         }
 
         [Fact]
@@ -303,6 +310,7 @@ namespace RimColosseum.Tests
             Map map = TestHost.NewMap();
             Pawn ana = Fighter(map, "Arena_Slot_Red_Immobile", "Ana", 10);
             Pawn bo = Fighter(map, "Arena_Slot_Blue_Immobile", "Bo", 14);
+            Pawn bi = Fighter(map, "Arena_Slot_Blue_Immobile", "Bi", 16);
             TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(5, 0, 25));
             TestHost.DrawSpectatorZone(2, 24, 8, 27);
             var manager = StartFight(map, "Arena_RuleFlag_Downed");
@@ -310,6 +318,9 @@ namespace RimColosseum.Tests
             int before = Log.Lines.Count(l => l.StartsWith("[text] "));
             bo.TakeDamage(new DamageInfo(DamageDefOf.Blunt, 99f, instigator: ana));
             Assert.Equal(before + 1, Log.Lines.Count(l => l.StartsWith("[text] ")));
+            Current.Game.Tick(90);
+            bi.TakeDamage(new DamageInfo(DamageDefOf.Blunt, 99f, instigator: ana));
+            Assert.Equal(before + 2, Log.Lines.Count(l => l.StartsWith("[text] ")));
             Current.Game.Tick(10);
             Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
             Assert.True(ana.DrawPos.z > ana.Position.ToVector3Shifted().z);

@@ -48,6 +48,7 @@ namespace RimColosseum.Tests
         public static Map NewMap(int size = 30)
         {
             RimColosseumSettings.SetInstance(Mod.GetSettings<RimColosseumSettings>());
+            Rand.Seed = 1;
             Current.Game = new Game();
             return Current.Game.MakeMap(size, size);
         }
