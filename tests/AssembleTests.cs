@@ -31,6 +31,7 @@ namespace RimColosseum.Tests
             blue.TryAssign(pip);
             white.TryAssign(wolf);
 
+            int logged = Log.Lines.Count;
             manager.BeginAssemble();
             Assert.NotNull(Driver<JobDriver_GoToSlot>(ana));
             Assert.NotNull(Driver<JobDriver_HaulToSlot>(cy));
@@ -43,7 +44,7 @@ namespace RimColosseum.Tests
             }
 
             Assert.Equal(new[] { ArenaPhase.Assemble, ArenaPhase.Escort, ArenaPhase.Delay }, phases);
-            Assert.DoesNotContain("Warning: [RimColosseum] Assemble timeout.", Log.Lines);
+            Assert.DoesNotContain("Warning: [RimColosseum] Assemble timeout.", Log.Lines.Skip(logged));
             Assert.Equal(red.parent.Position, ana.Position);
             Assert.Equal(blue.parent.Position, pip.Position);
             Assert.Equal(white.parent.Position, wolf.Position);
@@ -66,6 +67,7 @@ namespace RimColosseum.Tests
             red.TryAssign(ana);
             blue.TryAssign(wolf);
 
+            int logged = Log.Lines.Count;
             manager.BeginAssemble();
             int timeout = RimColosseumSettings.AssembleTimeoutSeconds * 60;
             Current.Game.Tick(timeout - 1);
@@ -74,7 +76,7 @@ namespace RimColosseum.Tests
             Current.Game.Tick();
             Assert.Equal(ArenaPhase.Escort, manager.CurrentPhase);
             Assert.Equal(blue.parent.Position, wolf.Position);
-            Assert.Contains("Warning: [RimColosseum] Assemble timeout.", Log.Lines);
+            Assert.Contains("Warning: [RimColosseum] Assemble timeout.", Log.Lines.Skip(logged));
         }
     }
 }

@@ -74,7 +74,6 @@ namespace RimColosseum.Tests
             Pawn wes = Fighter(map, "Arena_Slot_White_Immobile", "Wes", 14);
             Pawn wu = Fighter(map, "Arena_Slot_White_Immobile", "Wu", 18);
             var manager = StartFight(map, "Arena_RuleFlag_Downed");
-            int seen = Messages.Lines.Count;
 
             TestHost.Down(ana);
             Current.Game.Tick(6000);
@@ -83,8 +82,8 @@ namespace RimColosseum.Tests
             Current.Game.Tick();
             Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
             TickUntil(manager, ArenaPhase.Idle);
-            Assert.Contains("RC_MatchWinner".Translate("White"), Messages.Lines.Skip(seen));
-            Assert.Single(Messages.Lines.Skip(seen), l => l == "RC_Phase_Excitement".Translate());
+            Assert.Contains("RC_MatchWinner".Translate("White"), Messages.Lines);
+            Assert.Single(Messages.Lines, l => l == "RC_Phase_Excitement".Translate());
             Assert.Equal((0, 1), (wes.TryGetComp<GladiatorComponent>().Record.winsTotal, wes.TryGetComp<GladiatorComponent>().Record.lossesTotal));
             Assert.Equal(1, wu.TryGetComp<GladiatorComponent>().Record.winsTotal);
         }
@@ -97,7 +96,7 @@ namespace RimColosseum.Tests
             Pawn ana = Fighter(map, "Arena_Slot_Red_Immobile", "Ana", 10);
             Pawn bo = Fighter(map, "Arena_Slot_Blue_Immobile", "Bo", 14);
             var manager = StartFight(map, "Arena_RuleFlag_Civilized");
-            int seen = Messages.Lines.Count, logged = Log.Lines.Count;
+            int logged = Log.Lines.Count;
 
             TestHost.Down(ana);
             Assert.Null(ArenaTargetValidator.FindBestTarget(bo, manager));
@@ -107,7 +106,7 @@ namespace RimColosseum.Tests
             Assert.Equal(ArenaPhase.Excitement, manager.CurrentPhase);
             Assert.Contains(Log.Lines.Skip(logged), l => l.StartsWith("Warning: [RimColosseum] Deadlock detected"));
             TickUntil(manager, ArenaPhase.Idle);
-            Assert.Contains("RC_MatchNoWinner".Translate(), Messages.Lines.Skip(seen));
+            Assert.Contains("RC_MatchNoWinner".Translate(), Messages.Lines);
         }
 
         [Fact]
@@ -124,11 +123,10 @@ namespace RimColosseum.Tests
             TickUntil(manager, ArenaPhase.Fight);
             TestHost.Down(bo);
             TestHost.Down(wes);
-            int seen = Messages.Lines.Count;
             TickUntil(manager, ArenaPhase.Idle);
 
             Assert.True(bo.Dead && wes.Dead);
-            Assert.Contains("RC_MatchWinner".Translate("Red"), Messages.Lines.Skip(seen));
+            Assert.Contains("RC_MatchWinner".Translate("Red"), Messages.Lines);
         }
 
         [Fact]
@@ -300,6 +298,9 @@ namespace RimColosseum.Tests
             Assert.Null(Escape());
 
             TestHost.Down(pip);
+            Current.Game.Tick(121);
+            Assert.False(manager.IsActiveParticipant(pip));
+            Assert.False(PrisonBreakUtility.IsPrisonBreaking(pip));
             TickUntil(manager, ArenaPhase.Idle);
             Assert.Equal(new[] { true, true, true }, Offers(ana));
             Assert.True(PrisonBreakUtility.IsPrisonBreaking(pip));

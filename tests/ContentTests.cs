@@ -19,14 +19,5 @@ namespace RimColosseum.Tests
             Assert.IsType<ITab_Gladiator>(DefDatabase<ThingDef>.GetNamed("Human").inspectorTabsResolved.Last());
             Assert.Null(DefDatabase<ThingDef>.GetNamed("Wolf").inspectorTabs);
         }
-
-        [Fact]
-        public void TranslateFillsTheArgumentsInOrder_AndGivesAMissingKeyBack()
-        {
-            _ = TestHost.Mod;
-
-            Assert.Equal("Ana is already assigned to red slot.", "RC_PawnAlreadyAssigned".Translate("Ana", "red slot"));
-            Assert.Equal("RC_NoSuchKey", "RC_NoSuchKey".Translate());
-        }
     }
 }

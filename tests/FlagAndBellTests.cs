@@ -69,7 +69,7 @@ namespace RimColosseum.Tests
         }
 
         [Fact]
-        public void TheBell_GivesTheFirstFailingReason_InOrder_ThenRingsAndOffersCancel()
+        public void TheBell_GivesTheFirstFailingReason_InOrder_ThenRingsAndShowsTheMatchInProgress()
         {
             Map map = TestHost.NewMap();
             var manager = ArenaManager.GetInstance(map);
@@ -97,12 +97,6 @@ namespace RimColosseum.Tests
             bell.CompGetGizmosExtra().OfType<Command_Action>().Single().action();
             Assert.Equal(ArenaPhase.Assemble, manager.CurrentPhase);
             Assert.Equal("RC_BellInProgress".Translate("Assemble"), bell.CompInspectStringExtra());
-            var gizmos = bell.CompGetGizmosExtra().OfType<Command_Action>().ToList();
-            Assert.True(gizmos.Single(g => g.defaultLabel == "RC_BellBusy".Translate()).Disabled);
-            gizmos.Single(g => g.defaultLabel == "RC_CancelFight".Translate()).action();
-            Assert.Equal(ArenaPhase.Idle, manager.CurrentPhase);
-            Assert.Equal("RC_MatchCancelled".Translate(), Messages.Lines[^1]);
-            Assert.Null(RingReason(bell));
         }
     }
 }

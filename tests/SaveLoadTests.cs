@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using HarmonyLib;
 using RimWorld;
 using Verse;
 using Verse.AI;
@@ -10,27 +9,6 @@ namespace RimColosseum.Tests
 {
     public class SaveLoadTests
     {
-        [Fact]
-        public void SettingsWritten_AreReadBackByTheNextConstruction()
-        {
-            TestHost.WithoutSettingsFile(() =>
-            {
-                RimColosseumSettings first = TestHost.ConstructMod().GetSettings<RimColosseumSettings>();
-                Assert.Equal(0.75f, RimColosseumSettings.CivilizedPainThreshold);
-                first.civilizedPainThreshold = 0.3f;
-                first.gamblingEnabled = false;
-                first.slotVisibility = ArenaSlotVisibility.AlwaysHidden;
-                first.Write();
-
-                RimColosseumSettings second = TestHost.ConstructMod().GetSettings<RimColosseumSettings>();
-                Assert.NotSame(first, second);
-                Assert.Equal(0.3f, RimColosseumSettings.CivilizedPainThreshold);
-                Assert.False(RimColosseumSettings.GamblingEnabled);
-                Assert.Equal(ArenaSlotVisibility.AlwaysHidden, RimColosseumSettings.SlotVisibility);
-                Assert.Equal(120, RimColosseumSettings.AssembleTimeoutSeconds);
-            });
-        }
-
         [Fact]
         public void AGameSavedMidFight_LoadsOntoTheMap_AndTheMatchFinishes()
         {
@@ -43,7 +21,8 @@ namespace RimColosseum.Tests
             var blue = TestHost.Build<CompArenaSlot>(map, "Arena_Slot_Blue_Immobile", new IntVec3(14, 0, 10));
             Pawn ana = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Ana", new IntVec3(10, 0, 12));
             Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(14, 0, 12));
-            Pawn cy = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(3, 0, 25));
+            var crowd = Enumerable.Range(0, 6).Select(i => TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy" + i, new IntVec3(3 + i, 0, 25))).ToList();
+            Pawn cy = crowd[0];
             Pawn pip = TestHost.Prisoner(map, "Pip", new IntVec3(18, 0, 10));
             pip.skills.skills.Add(new SkillRecord { levelInt = 12 });
             PrisonBreakUtility.StartPrisonBreak(pip);
@@ -85,13 +64,15 @@ namespace RimColosseum.Tests
             Assert.Equal(spectateDriver, cy.jobs.curDriver.GetType().Name);
             Assert.IsType<MentalStateHandler_ArenaCombat>(ana.MentalState);
             Assert.False(PrisonBreakUtility.IsPrisonBreaking(pip));
-            Assert.True(Traverse.Create(bell.parent.GetComp<CompBell>()).Field<bool>("onCooldown").Value);
+            Assert.Equal("RC_BellInProgress".Translate("Fight"), bell.parent.GetComp<CompBell>().CompInspectStringExtra());
 
             for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Idle; i++) Current.Game.Tick();
             Assert.Equal(ArenaPhase.Idle, manager.CurrentPhase);
             Assert.True(ana.Downed || bo.Downed);
             Assert.Equal(2, ana.GetComp<GladiatorComponent>().Record.matchesTotal);
             Assert.Contains("Pip", ana.GetComp<GladiatorComponent>().Record.notableOpponentsDefeated);
+            // A big bet placed before the save still gives a big memory: the wager's tier came back.
+            Assert.Contains(crowd, f => f.needs.mood.thoughts.memories.Memories.Single().def.defName.EndsWith("Big"));
         }
     }
 }

@@ -45,10 +45,12 @@ namespace RimColosseum.Tests
             finally { File.Delete(file); }
         }
 
+        /// <summary>A fresh game and map, with random numbers seeded and no messages from earlier tests.</summary>
         public static Map NewMap(int size = 30)
         {
             RimColosseumSettings.SetInstance(Mod.GetSettings<RimColosseumSettings>());
             Rand.Seed = 1;
+            Messages.Lines.Clear();
             Current.Game = new Game();
             return Current.Game.MakeMap(size, size);
         }

@@ -208,6 +208,7 @@ namespace RimColosseum.Tests
             Check(ArenaSlotVisibility.AlwaysVisible, null, 1f);
             Check(ArenaSlotVisibility.AlwaysHidden, new Designator_AreaAdd_Spectator(), 0f);
             Check(ArenaSlotVisibility.BuildMenuOnly, null, 0f);
+            Check(ArenaSlotVisibility.BuildMenuOnly, new Designator_AreaAdd_Spectator(), 1f);
             Check(ArenaSlotVisibility.BuildMenuOnly, new Designator_AreaRemove_Spectator(), 1f);
             Check(ArenaSlotVisibility.BuildMenuOnly, new Designator_Build(DefDatabase<ThingDef>.GetNamed("Wall")), 0f);
             Check(ArenaSlotVisibility.BuildMenuOnly, new Designator_Build(DefDatabase<ThingDef>.GetNamed("Arena_Bell")), 1f);
