@@ -1298,7 +1298,8 @@ namespace RimColosseum
                 if (wager == null) continue;
 
                 // While betting is on, spectators who missed the opening roll wager now on the
-                // teams still standing. Then every wager is resolved against matchWinner, which may be null.
+                // teams still standing. Then every wager is resolved against matchWinner, which
+                // may be null.
                 if (RimColosseumSettings.GamblingEnabled && !wager.HasWagered && !wager.IsResolved)
                     wager.RollWager(activeTeams);
 

@@ -113,7 +113,8 @@ namespace RimColosseum
                     return;
             }
 
-            // No verb started its cast (none usable, or the target out of reach) — apply damage directly as last resort
+            // No verb started its cast (none usable, or the target out of reach) — apply damage
+            // directly as last resort
             var dinfo = new DamageInfo(
                 DamageDefOf.Blunt,
                 Rand.Range(5f, 15f),
