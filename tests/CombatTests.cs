@@ -119,7 +119,7 @@ namespace RimColosseum.Tests
             TestHost.Build<CompRuleFlag>(map, "Arena_RuleFlag_Fatal", new IntVec3(2, 0, 2));
             var bell = TestHost.Build<CompBell>(map, "Arena_Bell", new IntVec3(4, 0, 2));
             var manager = ArenaManager.GetInstance(map);
-            bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).action();
+            TestHost.Gizmo(bell, "RC_RingBell").action();
             TickUntil(manager, ArenaPhase.Fight);
             TestHost.Down(bo);
             TestHost.Down(wes);

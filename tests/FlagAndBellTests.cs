@@ -8,7 +8,7 @@ namespace RimColosseum.Tests
     public class FlagAndBellTests
     {
         private static string RingReason(CompBell bell) =>
-            bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).disabledReason;
+            TestHost.Gizmo(bell, "RC_RingBell").disabledReason;
 
         [Fact]
         public void ASecondRuleFlag_IsConflicted_AndTheFirstStaysActiveUntilDestroyed()

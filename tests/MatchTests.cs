@@ -7,9 +7,6 @@ namespace RimColosseum.Tests
 {
     public class MatchTests
     {
-        private static Command_Action Gizmo(ThingComp comp, string labelKey) =>
-            comp.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == labelKey.Translate());
-
         [Fact]
         public void RingingTheBell_RunsTheMatchToItsEnd_AndTheBellResets()
         {
@@ -22,14 +19,14 @@ namespace RimColosseum.Tests
             Pawn bo = TestHost.Spawn(map, "Human", Faction.OfPlayer, "Bo", new IntVec3(20, 0, 20));
             TestHost.Spawn(map, "Human", Faction.OfPlayer, "Cy", new IntVec3(3, 0, 25));
 
-            Assert.True(Gizmo(bell, "RC_RingBell").Disabled);
-            Assert.Equal("RC_BellNoRuleFlag".Translate(), Gizmo(bell, "RC_RingBell").disabledReason);
+            Assert.True(TestHost.Gizmo(bell, "RC_RingBell").Disabled);
+            Assert.Equal("RC_BellNoRuleFlag".Translate(), TestHost.Gizmo(bell, "RC_RingBell").disabledReason);
             TestHost.Build<CompRuleFlag>(map, "Arena_RuleFlag_Downed", new IntVec3(3, 0, 2));
             Assert.True(red.TryAssign(ana));
             Assert.True(blue.TryAssign(bo));
-            Assert.False(Gizmo(bell, "RC_RingBell").Disabled);
+            Assert.False(TestHost.Gizmo(bell, "RC_RingBell").Disabled);
 
-            Gizmo(bell, "RC_RingBell").action();
+            TestHost.Gizmo(bell, "RC_RingBell").action();
             Assert.Equal(ArenaPhase.Assemble, manager.CurrentPhase);
             var seen = new System.Collections.Generic.HashSet<ArenaPhase>();
             for (int i = 0; i < 20000 && (manager.CurrentPhase != ArenaPhase.Idle || seen.Count < 2); i++)
@@ -42,7 +39,7 @@ namespace RimColosseum.Tests
             Assert.Contains(ArenaPhase.Fight, seen);
             Assert.True(ana.Downed || bo.Downed);
             Assert.Contains(Messages.Lines, l => l == "RC_MatchWinner".Translate(ana.Downed ? "Blue" : "Red"));
-            Assert.NotEqual("RC_BellOnCooldown".Translate(), Gizmo(bell, "RC_RingBell").disabledReason);
+            Assert.NotEqual("RC_BellOnCooldown".Translate(), TestHost.Gizmo(bell, "RC_RingBell").disabledReason);
         }
     }
 }

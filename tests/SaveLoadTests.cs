@@ -31,7 +31,7 @@ namespace RimColosseum.Tests
             ana.GetComp<GladiatorComponent>().RecordFightResult(true, ArenaRule.Fatal, false, new System.Collections.Generic.List<Pawn>(), manager);
             Assert.True(red.TryAssign(ana));
             Assert.True(blue.TryAssign(bo));
-            bell.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == "RC_RingBell".Translate()).action();
+            TestHost.Gizmo(bell, "RC_RingBell").action();
             for (int i = 0; i < 20000 && manager.CurrentPhase != ArenaPhase.Fight; i++) Current.Game.Tick();
             Current.Game.Tick(5);
             pip.TakeDamage(new DamageInfo(DamageDefOf.Blunt, pip.health.MaxHitPoints * 0.9f, instigator: ana));

@@ -65,6 +65,10 @@ namespace RimColosseum.Tests
         public static T Build<T>(Map map, string defName, IntVec3 cell) where T : ThingComp =>
             ((ThingWithComps)GenSpawn.Spawn(ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName)), cell, map)).GetComp<T>();
 
+        /// <summary>The comp's action gizmo whose label is the translation of labelKey.</summary>
+        public static Command_Action Gizmo(ThingComp comp, string labelKey) =>
+            comp.CompGetGizmosExtra().OfType<Command_Action>().Single(g => g.defaultLabel == labelKey.Translate());
+
         public static Pawn Prisoner(Map map, string name, IntVec3 cell)
         {
             Pawn pawn = Spawn(map, "Human", new Faction("Outlanders"), name, cell);
