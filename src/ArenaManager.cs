@@ -1259,11 +1259,11 @@ namespace RimColosseum
 
         private Pawn FindWarden(Pawn target)
         {
-            // Picks the nearest free colonist who is not fighting and can reach the target, by
-            // straight-line distance, or null if none qualifies. The same colonist may be picked
-            // for several pawns.
+            // Picks the nearest free colonist who is not fighting, not already hauling a fighter and
+            // can reach the target, by straight-line distance, or null if none qualifies.
             return map.mapPawns.FreeColonists
-                .Where(p => !allParticipants.Contains(p) && p.CanReach(target, PathEndMode.ClosestTouch, Danger.Deadly))
+                .Where(p => !allParticipants.Contains(p) && p.jobs?.curJob?.def?.defName != "RC_HaulToSlot"
+                    && p.CanReach(target, PathEndMode.ClosestTouch, Danger.Deadly))
                 .OrderBy(p => p.Position.DistanceTo(target.Position))
                 .FirstOrDefault();
         }

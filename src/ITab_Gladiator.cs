@@ -23,6 +23,12 @@ namespace RimColosseum
         private static readonly int[] TierThresholds = { 0, 1, 3, 6, 10, 15 };
 
         /// <summary>
+        /// One progress bar fill per tier, made on first use and kept, so redrawing the tab each
+        /// frame makes no new texture.
+        /// </summary>
+        private static readonly Texture2D[] BarFillTextures = new Texture2D[TierThresholds.Length];
+
+        /// <summary>
         /// Kept per tab instance so the scroll offset persists between frames.
         /// </summary>
         private Vector2 tabScrollPosition = Vector2.zero;
@@ -204,7 +210,8 @@ namespace RimColosseum
                 // about 0.67. The bar uses the color of the tier being worked toward.
                 Widgets.FillableBar(barRect,
                     Mathf.Clamp01((float)record.winsTotal / nextThreshold),
-                    SolidColorMaterials.NewSolidColorTexture(ColorFor(record.veteranTier + 1)));
+                    BarFillTextures[record.veteranTier + 1] ??=
+                        SolidColorMaterials.NewSolidColorTexture(ColorFor(record.veteranTier + 1)));
                 y += 22f;
             }
             else

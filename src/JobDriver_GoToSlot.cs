@@ -1,8 +1,8 @@
 /*
  * Walks an arena participant onto their slot building and holds them there, facing the arena
  * center, until the arena manager reaches the fight phase. The job fails if the slot disappears,
- * the map has no manager, or the phase leaves assembly, delay and escort. The waiting step ends
- * successfully once the phase is Fight.
+ * the map has no manager, or the phase leaves assembly, delay, escort and fight. The waiting step
+ * ends successfully once the phase is Fight.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -33,7 +33,8 @@ namespace RimColosseum
             this.FailOn(() =>
             {
                 ArenaManager manager = ArenaManager.GetInstance(pawn.Map);
-                return manager == null || (manager.CurrentPhase != ArenaPhase.Assemble && manager.CurrentPhase != ArenaPhase.Delay && manager.CurrentPhase != ArenaPhase.Escort);
+                return manager == null || (manager.CurrentPhase != ArenaPhase.Assemble && manager.CurrentPhase != ArenaPhase.Delay && manager.CurrentPhase != ArenaPhase.Escort
+                    && manager.CurrentPhase != ArenaPhase.Fight);
             });
 
             Toil goToSlot = Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.OnCell);

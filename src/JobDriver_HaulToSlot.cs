@@ -1,8 +1,8 @@
 /*
  * Moves a prisoner onto an arena slot in three toils run by the jailer. The jailer walks to the
  * prisoner, then paths to the slot while each tick the prisoner's cell is set directly to a point
- * that trails the jailer, and once the jailer stands on or next to the slot the prisoner is placed
- * on it. A final toil holds the prisoner there and keeps the jailer facing it until the arena
+ * that trails the jailer, and once the jailer's path ends, on the slot or wherever it stopped, the
+ * prisoner is placed on it. A final toil holds the prisoner there and keeps the jailer facing it until the arena
  * reaches the Fight phase. FreezePrisoner runs throughout so the prisoner's own pathing and jobs
  * do not move it, and the trailing state is saved with the job.
  */
@@ -120,9 +120,7 @@ namespace RimColosseum
 
                 // Lock as soon as jailer has arrived — pather.Moving=false means path
                 // complete OR destination unreachable, either way we snap.
-                bool jailerArrived = !pawn.pather.Moving &&
-                    (pawn.Position == TargetSlot.Position ||
-                     pawn.Position.AdjacentTo8WayOrInside(TargetSlot.Position));
+                bool jailerArrived = !pawn.pather.Moving;
                 if (jailerArrived)
                 {
                     SnapPrisonerToSlot();
