@@ -76,10 +76,7 @@ public class Dialog_AssignSlot : Window
             Widgets.DrawHighlightIfMouseover(rowRect);
 
             Rect iconRect = new Rect(0f, rowY, 32f, 32f);
-            if (pawn.RaceProps.Humanlike)
-                Widgets.ThingIcon(iconRect, pawn, 1f);
-            else
-                Widgets.ThingIcon(iconRect, pawn, 1f);
+            Widgets.ThingIcon(iconRect, pawn, 1f);
 
             Widgets.Label(new Rect(36f, rowY + 6f, viewRect.width - 120f, 24f), pawn.LabelShortCap);
 

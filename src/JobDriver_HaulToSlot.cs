@@ -98,8 +98,7 @@ namespace RimColosseum
 
                 // Smoothed lead — move toward jailer's current position
                 Vector3 leadPos = pawn.Position.ToVector3Shifted();
-                Vector3 newSmooth = Vector3.Lerp(smoothPos, leadPos, FollowSpeed);
-                smoothPos = newSmooth;
+                smoothPos = Vector3.Lerp(smoothPos, leadPos, FollowSpeed);
 
                 IntVec3 snappedCell = smoothPos.ToIntVec3();
                 // The prisoner moves only when the trailing point enters a new cell that is on the

@@ -164,15 +164,6 @@ namespace RimColosseum
                 return JobCondition.Ongoing;
             });
             yield return watch;
-
-            watch.AddEndCondition(delegate
-            {
-                var m = ArenaManager.GetInstance(pawn.Map);
-                if (m == null) return JobCondition.Incompletable;
-                if (m.CurrentPhase == ArenaPhase.Idle ||
-                    m.CurrentPhase == ArenaPhase.Resolution) return JobCondition.Succeeded;
-                return JobCondition.Ongoing;
-            });
         }
 
         /// <summary>

@@ -124,8 +124,7 @@ namespace RimColosseum
             // Example with hopHeight 0.5 and cycleLength 20: phase 0 gives 0, phase 5 gives
             // 4·0.5·0.25·0.75 = 0.375, and phase 10 gives the peak of 0.5.
             float t = (float)state.phase / state.cycleLength;
-            float y = 4f * state.hopHeight * t * (1f - t);
-            return y;
+            return 4f * state.hopHeight * t * (1f - t);
         }
     }
 }
