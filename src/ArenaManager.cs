@@ -53,10 +53,9 @@ namespace RimColosseum
 
         public ArenaManager(Map map) : base(map)
         {
-            GetInstance(map);
         }
 
-        // ---------- Match state (read by tests + XML conditions) ----------
+        // ---------- Match state ----------
 
         private ArenaPhase   currentPhase   = ArenaPhase.Idle;
         /// <summary>
@@ -99,7 +98,7 @@ namespace RimColosseum
         public bool      RitualModeActive      => ritualModeActive;
 
         /// <summary>
-        /// Records that attacker hit victim. Called from Verb_ArenaMeleeAttack.
+        /// Records that attacker hit victim. Called from Patch_DamageApplied.
         /// Only tracks attacks between active participants.
         /// </summary>
         public void RecordAttack(Pawn attacker, Pawn victim)
@@ -1123,11 +1122,11 @@ namespace RimColosseum
 
             // Standable area cells in random order, used as the last fallback destination. With
             // none, no spectator is sent anywhere, not even to a seat.
-            var animalCells = area.ActiveCells
+            var standableCells = area.ActiveCells
                 .Where(c => c.Standable(map))
                 .OrderBy(_ => Rand.Value)
                 .ToList();
-            if (animalCells.Count == 0) return;
+            if (standableCells.Count == 0) return;
 
             // Seats taken earlier in this loop are skipped, so two spectators never get the same
             // seat from one dispatch.
@@ -1159,7 +1158,7 @@ namespace RimColosseum
                     // No seat available — random area cell reachable by spectator
                     if (!area.TryGetStandCell(spectator, out dest))
                     {
-                        var cell = animalCells
+                        var cell = standableCells
                             .Where(c => ReachabilityUtility.CanReach(spectator, c, PathEndMode.OnCell, Danger.None))
                             .DefaultIfEmpty(IntVec3.Invalid)
                             .First();

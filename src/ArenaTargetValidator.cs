@@ -11,7 +11,7 @@ namespace RimColosseum
 {
     public static class ArenaTargetValidator
     {
-        // USE THIS TO VALIDATE targets for combat
+        // Checks whether attacker may target candidate in the current fight.
         public static bool IsValidTarget(Pawn attacker, Pawn candidate, ArenaManager manager)
         {
             // Returns false at the first failing check, in this order: nulls, participation of
@@ -41,7 +41,7 @@ namespace RimColosseum
             return true;
         }
 
-        // USE THIS to find the best target for a pawn's hostility pulse
+        // Picks the target for an attacker, used by the combat state and the deadlock check.
         public static Pawn FindBestTarget(Pawn attacker, ArenaManager manager)
         {
             if (manager == null) return null;
