@@ -2,9 +2,9 @@
  * Moves a prisoner onto an arena slot in three toils run by the jailer. The jailer walks to the
  * prisoner, then paths to the slot while each tick the prisoner's cell is set directly to a point
  * that trails the jailer, and once the jailer's path ends, on the slot or wherever it stopped, the
- * prisoner is placed on it. A final toil holds the prisoner there and keeps the jailer facing it until the arena
- * reaches the Fight phase. FreezePrisoner runs throughout so the prisoner's own pathing and jobs
- * do not move it, and the trailing state is saved with the job.
+ * prisoner is placed on it. A final toil holds the prisoner there and keeps the jailer facing it
+ * until the arena reaches the Fight phase. FreezePrisoner runs throughout so the prisoner's own
+ * pathing and jobs do not move it, and the trailing state is saved with the job.
  */
 using System.Collections.Generic;
 using RimWorld;
